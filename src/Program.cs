@@ -1,0 +1,48 @@
+using System.Buffers;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace InstallLoV;
+
+record Package(string Version,string BaseUrl,Entry[] Files){internal static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
+ internal static Uri Https(string value){if(!Uri.TryCreate(value,UriKind.Absolute,out var u)||u.Scheme!="https"||u.UserInfo.Length!=0||u.Fragment.Length!=0)throw new InvalidDataException("Informe uma URL HTTPS válida.");return u;}
+ /// <summary>
+ /// Each path segment is escaped separately so the '/' separators stay literal.
+ /// </summary>
+ internal Uri FileUrl(Entry file)=>new(Https(BaseUrl),string.Join('/',file.Path.Split('/').Select(Uri.EscapeDataString)));
+ internal void Validate(){if(string.IsNullOrWhiteSpace(Version)||!BaseUrl.EndsWith('/')||Https(BaseUrl).Query.Length!=0||Files.Length is < 1 or > 20000)throw new InvalidDataException("Manifesto inválido.");var names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+ // Names are compared case-insensitively, so "Data.ini" and "DATA.INI" count as duplicates, and
+ // each segment must be a legal Windows file name that is not a device name.
+ foreach(var f in Files){if(f.Path.Split('/').Any(p=>p is ""or"."or".."||p.EndsWith('.')||p.EndsWith(' ')||p.IndexOfAny(Path.GetInvalidFileNameChars())>=0||Reserved(p))||!names.Add(f.Path)||f.Size<0||f.Sha256.Length!=64||!f.Sha256.All(Uri.IsHexDigit)||f.Path.EndsWith(".legacy-part",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Caminho duplicado ou inválido no manifesto.");}
+ if(!names.Contains("Legacy.exe")||!names.Contains("DATA.INI"))throw new InvalidDataException("O pacote precisa incluir Legacy.exe e DATA.INI.");
+ // Rejects a file whose parent folder path is also listed as a file, e.g. "a" and "a/b.txt" could
+ // not both exist on disk.
+ foreach(var f in Files){var index=f.Path.LastIndexOf('/');while(index>=0){if(names.Contains(f.Path[..index]))throw new InvalidDataException("Conflito entre arquivo e pasta.");index=f.Path.LastIndexOf('/',index-1);}}}
+ /// <summary>
+ /// Device names match before the first dot and ignore trailing spaces, so "nul.txt" and "COM1
+ /// .log" are rejected.
+ /// </summary>
+ static bool Reserved(string p){var device=p.Split('.')[0].TrimEnd().ToUpperInvariant();return device is "CON"or"PRN"or"AUX"or"NUL"||(device.Length==4&&(device.StartsWith("COM")||device.StartsWith("LPT"))&&"123456789¹²³".Contains(device[3]));}
+ /// <summary>
+ /// Only the signed payload bytes are parsed as the package; the outer wrapper is trusted for
+ /// nothing but carrying those bytes and the signature, so the signature covers exactly what gets
+ /// validated.
+ /// </summary>
+ internal static Package Verify(byte[] bytes,string publicKey){var signed=JsonSerializer.Deserialize<SignedPackage>(bytes,Json)??throw new InvalidDataException("Manifesto vazio.");using var key=ECDsa.Create();key.ImportFromPem(publicKey);
+ if(key.KeySize!=256||!key.VerifyData(signed.Payload,signed.Signature,HashAlgorithmName.SHA256))throw new InvalidDataException("Assinatura do manifesto inválida.");
+ var package=JsonSerializer.Deserialize<Package>(signed.Payload,Json)??throw new InvalidDataException("Manifesto vazio.");package.Validate();return package;}
+}
+record SignedPackage(byte[] Payload,byte[] Signature);
+record InstallSettings(string ManifestUrl,string PublicKey);
+
+static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+    }
+}
