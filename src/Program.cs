@@ -36,6 +36,7 @@ record Package(string Version,string BaseUrl,Entry[] Files){internal static read
 }
 record SignedPackage(byte[] Payload,byte[] Signature);
 record InstallSettings(string ManifestUrl,string PublicKey);
+record Entry(string Path,long Size,string Sha256);
 
 static class ApplicationConfiguration
 {
@@ -45,4 +46,21 @@ static class ApplicationConfiguration
         Application.SetCompatibleTextRenderingDefault(false);
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
+}
+
+static class Program
+{
+ [STAThread]
+ static void Main(){ApplicationConfiguration.Initialize();var panel=new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.TopDown};
+ T Add<T>(T control)where T:Control{control.Width=460;panel.Controls.Add(control);return control;}
+ TextBox Box(string caption){Add(new Label{Text=caption});return Add(new TextBox());}
+ var url=Box("URL do manifesto");var key=Box("Chave pública (PEM)");key.Multiline=true;key.Height=120;var folder=Box("Pasta de instalação");folder.Text=Environment.CurrentDirectory;var button=Add(new Button{Text="Instalar"});var bar=Add(new ProgressBar());var status=Add(new Label{Height=60});
+ button.Click+=async(_,_)=>{button.Enabled=false;try{status.Text=$"Versão {(await Install(new(),new(url.Text,key.Text),folder.Text,new Progress<int>(v=>bar.Value=v))).Version} instalada.";}catch(Exception e){status.Text=e.Message;}button.Enabled=true;};
+ Application.Run(new Form{Text="Instalador",AutoSize=true,Controls={panel}});}
+ internal static async Task<Package> Install(HttpClient http,InstallSettings settings,string folder,IProgress<int> progress){var package=Package.Verify(await http.GetByteArrayAsync(Package.Https(settings.ManifestUrl)),settings.PublicKey);var done=0;
+ foreach(var file in package.Files){var target=Path.Combine(folder,file.Path);var part=target+".legacy-part";Directory.CreateDirectory(Path.GetDirectoryName(target));
+  using(var output=File.Create(part))using(var input=await http.GetStreamAsync(package.FileUrl(file)))await input.CopyToAsync(output);
+  using(var input=File.OpenRead(part))if(input.Length!=file.Size||Convert.ToHexString(SHA256.HashData(input))!=file.Sha256.ToUpperInvariant())throw new InvalidDataException($"Arquivo corrompido: {file.Path}");
+  File.Move(part,target,true);progress.Report(++done*100/package.Files.Length);}
+ return package;}
 }
