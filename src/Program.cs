@@ -1,8 +1,6 @@
-using System.Buffers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace InstallLoV;
 
